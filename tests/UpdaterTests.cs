@@ -1,0 +1,99 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Threading;
+using Xunit;
+
+// One class, so the tests run one after another: the updater waits on every process named as the game.
+public class UpdaterTests : IDisposable
+{
+    const string GamePath = "Vokalize.app/Contents/MacOS/VocalizeKFN";
+    static readonly string Updater = Path.Combine(AppContext.BaseDirectory, "Updater");
+    static readonly string Game = Path.Combine(AppContext.BaseDirectory, "../../../../stubs", GamePath);
+    readonly string root = Directory.CreateTempSubdirectory().FullName;
+
+    public void Dispose() => Directory.Delete(root, true);
+
+    string Dir(string name) => Directory.CreateDirectory(Path.Combine(root, name)).FullName;
+
+    // An update archive holding the stand-in game and the given entries, none with Unix file modes.
+    string Zip(params (string Name, byte[] Data)[] entries)
+    {
+        string zip = Path.Combine(root, "update.zip");
+        using var archive = new ZipArchive(File.Create(zip), ZipArchiveMode.Create);
+        foreach (var (name, data) in entries)
+            using (var stream = archive.CreateEntry(name).Open())
+                stream.Write(data);
+        using (var stream = archive.CreateEntry(GamePath).Open())
+            stream.Write(File.ReadAllBytes(Game));
+        return zip;
+    }
+
+    static Process Start(string tmp, string file, params string[] args)
+    {
+        var psi = new ProcessStartInfo(file) { RedirectStandardInput = true, RedirectStandardOutput = true };
+        foreach (string arg in args)
+            psi.ArgumentList.Add(arg);
+        psi.Environment["TMPDIR"] = tmp;
+        return Process.Start(psi);
+    }
+
+    // Everything written to the output, including by the processes the updater starts, once it closes.
+    static string Output(Process process)
+    {
+        var output = process.StandardOutput.ReadToEndAsync();
+        Assert.True(output.Wait(20000), "the output is still open");
+        return output.Result;
+    }
+
+    [Fact]
+    public void NoArgumentsPrintsUsage() =>
+        Assert.Equal("Usage: Updater <update.zip> <targetDir>\n", Output(Start(root, Updater)));
+
+    [Fact]
+    public void WaitsUntilTheGameHasClosed()
+    {
+        string target = Dir("target");
+        var game = Start(root, Game, "30");
+        var updater = Start(Dir("tmp"), Updater, Zip(), target);
+        Assert.False(updater.WaitForExit(2500));
+        Assert.False(File.Exists(Path.Combine(target, GamePath)));
+        game.Kill(true);
+        Assert.Contains("Update completed successfully!", Output(updater));
+    }
+
+    [Fact]
+    public void BrokenArchiveShowsTheErrorAndIsKept()
+    {
+        string zip = Path.Combine(root, "update.zip");
+        File.WriteAllText(zip, "not a zip");
+        // Console.ReadKey needs a terminal: script gives it one and passes on the key.
+        var run = Start(Dir("tmp"), "script", "-qec", $"'{Updater}' '{zip}' '{Dir("target")}'", "/dev/null");
+        run.StandardInput.Write("\n");
+        run.StandardInput.Flush();
+        Assert.Contains("Error: ", Output(run));
+        Assert.True(run.WaitForExit(5000));
+        Assert.Equal(0, run.ExitCode);
+        Assert.True(File.Exists(zip));
+    }
+
+    [Fact]
+    public void FileInUseIsOnlyWarnedAbout()
+    {
+        string target = Dir("target"), busy = Path.Combine(target, "busy");
+        File.Copy("/bin/sleep", busy);
+        var sleep = Start(root, busy, "30");
+        try
+        {
+            string output = Output(Start(Dir("tmp"), Updater, Zip(("busy", [1]), ("data.txt", [2])), target));
+            Assert.Contains("Warning: Could not copy", output);
+            Assert.Contains("Update completed successfully!", output);
+            Assert.Equal([2], File.ReadAllBytes(Path.Combine(target, "data.txt")));
+        }
+        finally
+        {
+            sleep.Kill();
+        }
+    }
+}
