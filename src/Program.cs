@@ -54,7 +54,7 @@ class Program
             {
                 CopyFilesRecursively(tempExtractPath, targetDir);
                 
-                SetMacOSPermissions(targetDir);
+                SetMacOSPermissions(Path.Combine(targetDir, "Vokalize.app"));
 
                 Directory.Delete(tempExtractPath, true);
                 File.Delete(updatePath);

@@ -52,6 +52,24 @@ public class UpdaterTests : IDisposable
         Assert.Equal("Usage: Updater <update.zip> <targetDir>\n", Output(Start(root, Updater)));
 
     [Fact]
+    public void CopiesEveryFileMakesTheGameExecutableAndRelaunchesIt()
+    {
+        string tmp = Dir("tmp"), target = Dir("target");
+        File.WriteAllText(Path.Combine(target, "old.txt"), "old");
+        (string Name, byte[] Data)[] entries = [("old.txt", [1]), ("data/level.bin", [2]), ("LICENSE", [3])];
+        string zip = Zip(entries);
+        string output = Output(Start(tmp, Updater, zip, target));
+        Assert.Contains("Update completed successfully!", output);
+        Assert.Contains("VocalizeKFN stand-in started", output);
+        foreach (var (name, data) in entries)
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(target, name)));
+        Assert.Equal(File.ReadAllBytes(Game), File.ReadAllBytes(Path.Combine(target, GamePath)));
+        Assert.True(File.GetUnixFileMode(Path.Combine(target, GamePath)).HasFlag(UnixFileMode.UserExecute));
+        Assert.False(File.Exists(zip));
+        Assert.Empty(Directory.GetFileSystemEntries(tmp));
+    }
+
+    [Fact]
     public void WaitsUntilTheGameHasClosed()
     {
         string target = Dir("target");
