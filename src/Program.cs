@@ -35,7 +35,7 @@ class Program
             // Update the Updater itself, if needed.
             string currentExePath = Process.GetCurrentProcess().MainModule.FileName;
             string updaterExtractedPath = Path.Combine(tempExtractPath, Path.GetFileName(currentExePath));
-            if (File.Exists(updaterExtractedPath))
+            if (File.Exists(updaterExtractedPath) && !File.ReadAllBytes(updaterExtractedPath).SequenceEqual(File.ReadAllBytes(currentExePath)))
             {
                 Console.WriteLine("Found new Updater version, performing self-update...");
                 // The script copies the new binary over this one and reruns it with the same
@@ -85,6 +85,7 @@ sleep 1
 rm -f {ShellQuote(currentPath)}
 cp {ShellQuote(newPath)} {ShellQuote(currentPath)}
 chmod +x {ShellQuote(currentPath)}
+rm -rf {ShellQuote(tempExtractPath)}
 {ShellQuote(currentPath)} {ShellQuote(updateZip)} {ShellQuote(targetDir)}
 rm -f {ShellQuote(scriptPath)}
 ";

@@ -70,6 +70,30 @@ public class UpdaterTests : IDisposable
     }
 
     [Fact]
+    public void SelfUpdatesOnlyWhenTheArchiveHoldsADifferentUpdater()
+    {
+        string bin = Dir("bin"), tmp = Dir("tmp"), target = Dir("target");
+        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "Updater*"))
+            File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
+        string updater = Path.Combine(bin, "Updater");
+
+        string zip = Zip(("Updater", File.ReadAllBytes(updater)), ("data.txt", [1]));
+        string output = Output(Start(tmp, updater, zip, target));
+        Assert.DoesNotContain("Found new Updater version", output);
+        Assert.Contains("Update completed successfully!", output);
+        Assert.True(File.Exists(Path.Combine(target, "data.txt")));
+        Assert.False(File.Exists(zip));
+
+        target = Dir("target2");
+        zip = Zip(("Updater", "#!/bin/sh\necho \"$@\" > \"$0.args\"\n"u8.ToArray()));
+        Assert.Contains("Found new Updater version", Output(Start(tmp, updater, zip, target)));
+        Assert.Equal($"{zip} {target}\n", File.ReadAllText(updater + ".args"));
+        Assert.Empty(Directory.GetFileSystemEntries(target));
+        Assert.True(File.Exists(zip));
+        Assert.Empty(Directory.GetFileSystemEntries(tmp));
+    }
+
+    [Fact]
     public void WaitsUntilTheGameHasClosed()
     {
         string target = Dir("target");
