@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.Threading;
+using System.Linq;
 using Xunit;
 
 // One class, so the tests run one after another: the updater waits on every process named as the game.
@@ -22,11 +22,9 @@ public class UpdaterTests : IDisposable
     {
         string zip = Path.Combine(root, "update.zip");
         using var archive = new ZipArchive(File.Create(zip), ZipArchiveMode.Create);
-        foreach (var (name, data) in entries)
+        foreach (var (name, data) in entries.Append((GamePath, File.ReadAllBytes(Game))))
             using (var stream = archive.CreateEntry(name).Open())
                 stream.Write(data);
-        using (var stream = archive.CreateEntry(GamePath).Open())
-            stream.Write(File.ReadAllBytes(Game));
         return zip;
     }
 
@@ -99,9 +97,15 @@ public class UpdaterTests : IDisposable
         string target = Dir("target");
         var game = Start(root, Game, "30");
         var updater = Start(Dir("tmp"), Updater, Zip(), target);
-        Assert.False(updater.WaitForExit(2500));
-        Assert.False(File.Exists(Path.Combine(target, GamePath)));
-        game.Kill(true);
+        try
+        {
+            Assert.False(updater.WaitForExit(2500));
+            Assert.False(File.Exists(Path.Combine(target, GamePath)));
+        }
+        finally
+        {
+            game.Kill(true);
+        }
         Assert.Contains("Update completed successfully!", Output(updater));
     }
 
