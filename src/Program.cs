@@ -158,11 +158,11 @@ rm -f {ShellQuote(scriptPath)}
         {
             string destPath = filePath.Replace(sourcePath, targetPath);
             try {
-                // A file that fails to copy only prints a warning; the update still reports
-                // success and the archive is deleted.
+                // A file that fails to copy stops the update, so the archive is kept for a retry.
                 File.Copy(filePath, destPath, true);
             } catch (IOException ex) {
                 Console.WriteLine($"Warning: Could not copy {filePath} - {ex.Message}");
+                throw;
             }
         }
     }

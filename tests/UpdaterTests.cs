@@ -109,33 +109,40 @@ public class UpdaterTests : IDisposable
         Assert.Contains("Update completed successfully!", Output(updater));
     }
 
+    // Runs the updater until it waits for a key after an error; Console.ReadKey needs a terminal:
+    // script gives it one and passes on the key.
+    string OutputOfError(string zip, string target)
+    {
+        var run = Start(Dir("tmp"), "script", "-qec", $"'{Updater}' '{zip}' '{target}'", "/dev/null");
+        run.StandardInput.Write("\n");
+        run.StandardInput.Flush();
+        string output = Output(run);
+        Assert.True(run.WaitForExit(5000));
+        Assert.Equal(0, run.ExitCode);
+        Assert.True(File.Exists(zip));
+        return output;
+    }
+
     [Fact]
     public void BrokenArchiveShowsTheErrorAndIsKept()
     {
         string zip = Path.Combine(root, "update.zip");
         File.WriteAllText(zip, "not a zip");
-        // Console.ReadKey needs a terminal: script gives it one and passes on the key.
-        var run = Start(Dir("tmp"), "script", "-qec", $"'{Updater}' '{zip}' '{Dir("target")}'", "/dev/null");
-        run.StandardInput.Write("\n");
-        run.StandardInput.Flush();
-        Assert.Contains("Error: ", Output(run));
-        Assert.True(run.WaitForExit(5000));
-        Assert.Equal(0, run.ExitCode);
-        Assert.True(File.Exists(zip));
+        Assert.Contains("Error: ", OutputOfError(zip, Dir("target")));
     }
 
     [Fact]
-    public void FileInUseIsOnlyWarnedAbout()
+    public void FileInUseStopsTheUpdateAndKeepsTheArchive()
     {
         string target = Dir("target"), busy = Path.Combine(target, "busy");
         File.Copy("/bin/sleep", busy);
         var sleep = Start(root, busy, "30");
         try
         {
-            string output = Output(Start(Dir("tmp"), Updater, Zip(("busy", [1]), ("data.txt", [2])), target));
+            string output = OutputOfError(Zip(("busy", [1])), target);
             Assert.Contains("Warning: Could not copy", output);
-            Assert.Contains("Update completed successfully!", output);
-            Assert.Equal([2], File.ReadAllBytes(Path.Combine(target, "data.txt")));
+            Assert.Contains("Error: ", output);
+            Assert.DoesNotContain("Update completed successfully!", output);
         }
         finally
         {
